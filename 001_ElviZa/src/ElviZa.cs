@@ -60,7 +60,7 @@ namespace ElviZa
                         }
                         try
                         {
-                            DBFeedback.DtbLineRegister(jsonPack["response"].ToString());
+                            DBFeedback.LantatecLineRegister(jsonPack["response"].ToString());
                         }
                         catch (Exception regEx)
                         {
@@ -572,7 +572,7 @@ namespace ElviZa
                                                     new JProperty("ebarimt_data", saleConfirmParams.ebarimt_data)
                                                 );
 
-                                            responseString = DBFeedback.DtbLineComplete(comObj.ToString());
+                                            responseString = DBFeedback.LantatecLineComplete(comObj.ToString());
 
                                             JObject jsonTemp = JObject.Parse(responseString);
 

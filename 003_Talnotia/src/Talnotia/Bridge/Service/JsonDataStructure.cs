@@ -1,16 +1,17 @@
 using System;
 using System.Xml.Serialization;
+using Newtonsoft.Json.Linq;
 
-namespace Talnotia.Backend.Service
+namespace Talnotia.Bridge.Service
 {
     /// <summary>
     /// Class jasonData-g bichsen structure zalgaj ustgah class
     /// </summary>
-    class JsonDataStructure
+    public class JsonDataStructure
     {
         /// <summary>
-        /// The container class is internal, so the nested public types are visible only inside this
-        /// assembly.
+        /// The container class is public, so the nested public types are visible to the service
+        /// and the backend client too.
         /// </summary>
         public JsonDataStructure() { }
         /// <summary>
@@ -60,6 +61,12 @@ namespace Talnotia.Backend.Service
             public string public_key { get; set; }            
             public string terminal_ID { get; set; }            
             public string merchant_ID { get; set; }
+            public string mode { get; set; }
+            public string network_encryption_key { get; set; }
+            public string board_ID { get; set; }
+            public string provider_type { get; set; }
+            public string merchant_name { get; set; }
+            public string merchant_name_hex { get; set; }
         }
 
         /// <summary>
@@ -78,6 +85,9 @@ namespace Talnotia.Backend.Service
         public class JsonISO
         {
             public string DB98 { get; set; }
+            public string _id { get; set; }
+            public string response_msg { get; set; }
+            public JObject lp_res_data { get; set; }
         }
 
         [Serializable]
@@ -89,6 +99,32 @@ namespace Talnotia.Backend.Service
             public string status_code { get; set; }
             public JsonMsg msg { get; set; }
             public JsonISO ret { get; set; }
+        }
+
+        public class JsonECR
+        {
+            public string ecr_data { get; set; }
+            public string _id { get; set; }
+            public string response_msg { get; set; }
+        }
+
+        public class JsonECRResponse
+        {
+            public string status_code { get; set; }
+            public JsonMsg msg { get; set; }
+            public JsonECR ret { get; set; }
+        }
+
+        public class JsonVatpsData
+        {
+            public string ddtd { get; set; }
+            public string vatps_bill_amount { get; set; }
+            public string vatps_lottery { get; set; }
+        }
+
+        public class JsonVatpsDataStructure
+        {
+            public string billIdSuffix { get; set; }
         }
 
         [Serializable]
