@@ -24,6 +24,7 @@ namespace ElviZa
         private IContainer components;
 
         private bool RunThread = true;
+        private System.Timers.Timer syncLogTimer;
         private const string IS_VATPS_TRUE = "1";
 
         public ElviZa()
@@ -35,6 +36,9 @@ namespace ElviZa
         {
             Thread StartMeThread = new Thread(new ThreadStart(StartMe));
             StartMeThread.Start();
+            syncLogTimer = new System.Timers.Timer(60000);
+            syncLogTimer.Elapsed += OnTimedEvent;
+            syncLogTimer.Start();
             base.OnStart(args);
         }
 

@@ -756,7 +756,7 @@ namespace Talnotia.Bridge.Service
                 return jsonResponse;
             }
 
-            while (i < rData.Length)
+            while (i < temporaryData.Length)
             {
                 DBConstants.TLV pair = DBUtils.GetTLVFromResponse(temporaryData, i, this._command, this._last_command);
                 if (pair == null)
@@ -1271,7 +1271,7 @@ namespace Talnotia.Bridge.Service
                         }
                         else
                         {
-                            DBUtils.WriteLog("_refNo : " + _refNo + "\n" + response["Msg"]["body"], EventLogEntryType.Error, category: 5);
+                            DBUtils.WriteLog("_refNo : " + _refNo + "\n" + response["msg"]["body"], EventLogEntryType.Error, category: 5);
 
                             try
                             {
@@ -1342,7 +1342,7 @@ namespace Talnotia.Bridge.Service
                         }
                         else
                         {
-                            DBUtils.WriteLog("_refNo : " + _refNo + "\n" + response["Msg"]["body"], EventLogEntryType.Error, category: 5);
+                            DBUtils.WriteLog("_refNo : " + _refNo + "\n" + response["msg"]["body"], EventLogEntryType.Error, category: 5);
                             try
                             {
                                 ecrData = "" + response["ret"]["ecr_data"];
