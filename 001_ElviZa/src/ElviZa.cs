@@ -580,14 +580,14 @@ namespace ElviZa
 
                                             JObject jsonTemp = JObject.Parse(responseString);
 
-                                            if (jsonTemp["status_code"].ToString().ToLower() == "ok")
+                                            if (("" + jsonTemp["status_code"]).ToLower() == "ok")
                                             {
                                                 responseObj = new JObject(new JProperty("status", true), new JProperty("response", jsonTemp["ret"]));
                                             }
                                             else
                                             {
                                                 responseObj = new JObject(new JProperty("status", false), new JProperty("response",
-                                                    new JObject(new JProperty("response_code", jsonTemp["ret"]["response_code"]), new JProperty("response_msg", jsonTemp["ret"]["response_msg"]))
+                                                    new JObject(new JProperty("response_code", jsonTemp["ret"]?["response_code"]), new JProperty("response_msg", jsonTemp["ret"]?["response_msg"]))
                                                 ));
                                             }
                                         }

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Talnotia.Backend.Service;
+using Talnotia.Bridge.Service;
+using Talnotia.Bridge.Service.DBExceptions;
+using Xunit;
+
+namespace Talnotia.Tests
+{
+    /// <summary>The rules that the jobs rest on: frames and tags, the reply handler, keys, Execute's
+    /// health check data and the backend client.</summary>
+    [Collection("bridge")]
+    public class RulesTests
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly BridgeFixture _bridge;
+
+        public RulesTests(BridgeFixture bridge)
+        {
+            _bridge = bridge;
+        }
+
+        private static byte[] Frame(byte command, params byte[][] tags)
+        {
+            byte[] payload = tags.SelectMany(t => t).ToArray();
+            return DBUtils.prepareTxnData(payload, DBUtils.prepareMsgData(payload, command), 1);
+        }
+
+        private static DBTransaction Received(byte[] frame)
+        {
+            DBTransaction transaction = new DBTransaction("T-1");
+            typeof(DBTransaction).GetField("_recData", Private).SetValue(transaction, new List<byte[]> { frame });
+            typeof(DBTransaction).GetField("_wordCount", Private).SetValue(transaction, DBUtils.IntFromBCD(new[] { frame[1], frame[2] }));
+            typeof(DBTransaction).GetField("_command", Private).SetValue(transaction, frame[5]);
+            return transaction;
+        }
+
+        [Fact]
+        public void FrameBuiltByTheBridgeDecodesBack()
+        {
+            byte[] record = DBUtils.tagToTLV("DB0B", "000007", false).Concat(DBUtils.tagToTLV("DB04", "12.5", true)).ToArray();
+            byte[] frame = Frame(0x11,
+                DBUtils.tagToTLV("DB04", "1,000.50", true),
+                DBUtils.tagToTLV("DB99", "0200A1FF", true),
+                DBUtils.tagToTLV("DB27", "000", false),
+                DBUtils.tagToTLV("DB27", "051", false),
+                DBUtils.tagToTLV("DBB1", DBUtils.byteToString(record), true),
+                DBUtils.tagToTLV("DF01", "unknown", false));
+            DBTransaction transaction = Received(frame);
+            Assert.True(transaction.ReceivedDataLRCCheck());
+
+            JObject json = (JObject)typeof(DBTransaction).GetMethod("ReceivedDataToJson", Private).Invoke(transaction, null);
+            Assert.Equal("1,000.50", (string)json["amount"]);
+            Assert.Equal("0200A1FF", (string)json["DB99"]);
+            Assert.Equal("000", (string)json["response_code"]);
+            Assert.Equal("051", (string)json["response_code_1"]);
+            Assert.Equal((string)DBConstants.ResponseCodeMap["051"], (string)json["response_msg"]);
+            Assert.Null(json["DF01"]);
+            Assert.Equal("{\"trace_no\":\"000007\",\"amount\":\"12.50\"}", transaction._settlData.Single().ToString(Newtonsoft.Json.Formatting.None));
+
+            frame[7] ^= 0x10;
+            Assert.False(Received(frame).ReceivedDataLRCCheck());
+        }
+
+        [Fact]
+        public void CleanTagRefusesWhatCannotGoIntoItsTag()
+        {
+            DBUtils.CleanTag(new List<Tuple<string, string>> { Tuple.Create("DB04", "1,000.50"), Tuple.Create("DB99", "0AFF"), Tuple.Create("DB81", ""), Tuple.Create("DB02", null as string) });
+            foreach (Tuple<string, string> bad in new[] { Tuple.Create("DB04", "abc"), Tuple.Create("DB04", "-1"), Tuple.Create("DB99", "ABC"), Tuple.Create("DB81", new string('x', 100)) })
+            {
+                DBTransactionException ex = Assert.Throws<DBTransactionException>(() => DBUtils.CleanTag(new List<Tuple<string, string>> { bad }));
+                Assert.Equal("E018", (string)ex.ToJson()["Exception"]["ErrorCode"]);
+                Assert.Contains("'" + DBConstants.TALNOTIA_TAG_INFOS[bad.Item1].name + "'", ex.get_error_msg());
+            }
+        }
+
+        [Fact]
+        public void ReplyWithAnotherCommandGivesE010()
+        {
+            DBTransaction transaction = new DBTransaction("T-2");
+            AutoResetEvent wait = new AutoResetEvent(false);
+            transaction.OpenSerialPort(_bridge.Port);
+            try
+            {
+                typeof(DBTransaction).GetField("_command", Private).SetValue(transaction, (byte)0x01);
+                typeof(DBTransaction).GetField("_wait", Private).SetValue(transaction, wait);
+                // The port is the stand-in's SerialPort, whose name clashes with System's here.
+                object port = typeof(DBTransaction).GetField("_serialPort", Private).GetValue(transaction);
+                byte[] ping = Frame(0x70);
+                port.GetType().GetMethod("Write").Invoke(port, new object[] { ping, 0, ping.Length });
+                Assert.Equal(0x06, port.GetType().GetMethod("ReadByte").Invoke(port, null));
+                EventInfo dataReceived = port.GetType().GetEvent("DataReceived");
+                dataReceived.AddEventHandler(port, Delegate.CreateDelegate(dataReceived.EventHandlerType, transaction, "DataReceivedHandler"));
+
+                Assert.True(wait.WaitOne(10000));
+                Assert.Equal("E010", (string)transaction._jsonResponse["response"]["Exception"]["ErrorCode"]);
+            }
+            finally
+            {
+                transaction.CloseSerialPort();
+            }
+        }
+
+        [Fact]
+        public void KeysReadBackOnlyWithTheirIndexes()
+        {
+            string settings = DBUtils.Encrypt("{\"mode\":\"test\"}", DBUtils.GetPublicKey(false));
+            Assert.Equal("{\"mode\":\"test\"}", DBUtils.Decrypt(settings, DBUtils.GetPublicKey()));
+
+            byte[] key = DBUtils.GetPublicKey(false, "1,2,3").Take(16).ToArray();
+            string relay = DBUtils.Encrypt("0102", key, true);
+            Assert.Equal("0102", DBUtils.Decrypt(relay, key, true));
+            byte[] other = DBUtils.GetPublicKey(false, "3,2,1").Take(16).ToArray();
+            Assert.ThrowsAny<CryptographicException>(() => DBUtils.Decrypt(relay, other, true));
+        }
+
+        [Fact]
+        public void PosConfigTagsAreAppendedToTheFrame()
+        {
+            DBTransaction transaction = new DBTransaction("T-3");
+            Environment.SetEnvironmentVariable("pos_config", "{\"merchant_name\": \"Shop X\", \"one_time_max_limit\": \"5\"}");
+            typeof(DBTransaction).GetMethod("prepareConfigData", Private).Invoke(transaction, null);
+            List<byte[]> appData = (List<byte[]>)typeof(DBTransaction).GetField("_appData", Private).GetValue(transaction);
+            Assert.Equal(DBUtils.byteToString(DBUtils.tagToTLV("DB3C", "Shop X", false)), DBUtils.byteToString(appData.Single()));
+        }
+
+        [Fact]
+        public void FailedLineCompleteLeavesAnEmptyObject()
+        {
+            Environment.SetEnvironmentVariable(DBUtils.API_URL_SETTING, "http://127.0.0.1:9");
+            try
+            {
+                Assert.Equal("{}", DBFeedback.LantatecLineComplete("{\"db_ref_no\": \"X\", \"trace_no\": \"1\"}"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(DBUtils.API_URL_SETTING, _bridge.ApiUrl);
+            }
+        }
+    }
+}
