@@ -297,7 +297,7 @@ namespace System.IO.Ports
             }
         }
 
-        /// <summary>Each frame goes in two chunks, split at a random point after the word count.</summary>
+        /// <summary>Each frame goes in two chunks, split at a random point, as a real port may deliver it.</summary>
         private void Send(byte[] frame, bool isNew)
         {
             int cut;
@@ -308,7 +308,7 @@ namespace System.IO.Ports
                     _last = frame;
                     _resent = false;
                 }
-                cut = _rnd.Next(3, frame.Length);
+                cut = _rnd.Next(1, frame.Length);
             }
             if (!_stopped)
             {

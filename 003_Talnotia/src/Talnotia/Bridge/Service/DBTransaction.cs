@@ -1105,6 +1105,7 @@ namespace Talnotia.Bridge.Service
                 }
                 else
                 {
+                    _bytesReadedCount += receivedLength;
                     this._recData.Add((byte[])(receivedData));
                 }
             }
