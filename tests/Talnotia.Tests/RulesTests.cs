@@ -130,12 +130,15 @@ namespace Talnotia.Tests
         }
 
         [Fact]
-        public void FailedLineCompleteLeavesAnEmptyObject()
+        public void FailedLineCompleteLeavesAnEmptyObjectAndTheServiceAnswering()
         {
             Environment.SetEnvironmentVariable(DBUtils.API_URL_SETTING, "http://127.0.0.1:9");
             try
             {
                 Assert.Equal("{}", DBFeedback.LantatecLineComplete("{\"db_ref_no\": \"X\", \"trace_no\": \"1\"}"));
+                JObject confirm = _bridge.Post("confirmSaleCompleted", new { db_ref_no = "X", trace_no = "1", ddtd = "D" });
+                Assert.False((bool)confirm["status"]);
+                Assert.True((bool)_bridge.Post("getInfo", new { })["status"]);
             }
             finally
             {
