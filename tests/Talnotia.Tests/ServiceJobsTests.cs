@@ -44,7 +44,10 @@ namespace Talnotia.Tests
             Assert.Equal("1,000.50", (string)sale["amount"]);
             Assert.Equal(12, ((string)sale["rrn"]).Length);
             Assert.Null(sale["_id"]);
-            Assert.Equal(refNo, (string)_bridge.Server.Lines[refNo]["db_ref_no"]);
+            lock (_bridge.Server.Lines)
+            {
+                Assert.Equal(refNo, (string)_bridge.Server.Lines[refNo]["db_ref_no"]);
+            }
             Assert.Contains(refNo, DBUtils.ReadRegistry("AppSettings", "LastSuccessTxn"));
 
             JObject twice = _bridge.Post("doSaleTransaction", new { amount = "20", db_ref_no = refNo });
@@ -183,7 +186,13 @@ namespace Talnotia.Tests
         public void TimerSendsTheLogToTheBank()
         {
             _bridge.Post("getInfo", new { });
-            Func<bool> synced = () => _bridge.Server.Logs.ToList().Any(entry => ((string)entry["message"]).StartsWith("requestBody"));
+            Func<bool> synced = () =>
+            {
+                lock (_bridge.Server.Logs)
+                {
+                    return _bridge.Server.Logs.Any(entry => ((string)entry["message"]).StartsWith("requestBody"));
+                }
+            };
             for (int i = 0; i < 80 && !synced(); i++)
             {
                 Thread.Sleep(1000);

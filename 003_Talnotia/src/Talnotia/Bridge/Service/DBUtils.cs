@@ -301,12 +301,7 @@ namespace Talnotia.Bridge.Service
 
         public static int IntFromBCD(byte[] data)
         {
-            int value = 0;
-            foreach (byte b in data)
-            {
-                value = value * 100 + (b >> 4) * 10 + (b & 0x0F);
-            }
-            return value;
+            return (int)LongFromBCD(data);
         }
 
         public static int IntFromBCD(byte data)
