@@ -379,7 +379,8 @@ namespace System.IO.Ports
                     _st["pending_version"] = Get(req, "DBA2");
                     _st["update_parts"] = new JArray();
                     Save();
-                    return Reply(cmd, "DB27", "000", "DBA1", S("term_app_name"), "DBA2", S("version"));
+                    // In update mode the terminal names the version that it is about to take.
+                    return Reply(cmd, "DB27", "000", "DBA1", S("term_app_name"), "DBA2", S("pending_version"));
                 case 0x82:
                     int partNum;
                     JArray parts = (JArray)_st["update_parts"];

@@ -49,6 +49,8 @@ public class BankServer
     public readonly List<JObject> Logs = new List<JObject>();
     /// <summary>Card lines registered by /card_read/register, by db_ref_no. Lock it while reading during a run.</summary>
     public readonly Dictionary<string, JObject> Lines = new Dictionary<string, JObject>();
+    /// <summary>Versions told by /terminal_application_get_complete, by appname. Lock it while reading during a run.</summary>
+    public readonly Dictionary<string, string> InstalledVersions = new Dictionary<string, string>();
     /// <summary>The terminal application version that the update endpoints offer.</summary>
     public string AvailableVersion = "106";
 
@@ -129,6 +131,10 @@ public class BankServer
         if (!post && req.HttpMethod == "GET" && path == "/terminal_application_get")
         {
             return AppGet(req, res);
+        }
+        if (!post && req.HttpMethod == "GET" && path == "/terminal_application_get_complete")
+        {
+            return AppGetComplete(req, res);
         }
         if (!post && req.HttpMethod == "GET" && path == "/terminal_application_check")
         {
@@ -518,6 +524,22 @@ public class BankServer
             return Error("Програмын нэр эсвэл хувилбар буруу байна.", "E_PARAM");
         }
         return Ok(new JObject { ["update"] = version < int.Parse(AvailableVersion, CultureInfo.InvariantCulture), ["app_version"] = AvailableVersion });
+    }
+
+    private string AppGetComplete(HttpListenerRequest req, HttpListenerResponse res)
+    {
+        string app = req.Headers["appname"], version = req.Headers["version"];
+        if (!UpdateAuthorized(req) || string.IsNullOrEmpty(app) || string.IsNullOrEmpty(version))
+        {
+            WriteJson(res, UpdateAuthorized(req) ? Error("Програмын нэр эсвэл хувилбар буруу байна.", "E_PARAM") : Error(BAD_TOKEN, "E_TOKEN"));
+            return "error";
+        }
+        lock (InstalledVersions)
+        {
+            InstalledVersions[app] = version;
+        }
+        WriteJson(res, Ok(new JObject { ["appname"] = app, ["version"] = version }));
+        return "ok (" + app + " " + version + ")";
     }
 
     private string AppGet(HttpListenerRequest req, HttpListenerResponse res)

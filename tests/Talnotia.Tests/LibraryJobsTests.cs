@@ -76,6 +76,10 @@ namespace Talnotia.Tests
         {
             JObject result = TalnoTiaTransaction.PinPadUpdate();
             Assert.Equal("Програмын шинэчлэл амжилттай хийгдлээ.", (string)result["response"]);
+            lock (_bridge.Server.InstalledVersions)
+            {
+                Assert.Equal(_bridge.Server.AvailableVersion, _bridge.Server.InstalledVersions["TALNOTIA_POS"]);
+            }
 
             JObject again = TalnoTiaTransaction.PinPadUpdate();
             Assert.Equal("Одоогоор програмын шинэ хувилбар гараагүй байна.", (string)again["response"]);

@@ -635,9 +635,9 @@ namespace Talnotia.Bridge.Service
         #region The bank's API
 
         /// <summary>
-        /// The one helper that every request goes through. Failures arrive as E005.
+        /// The URL that a request goes to: with API_URL_SETTING set, its scheme and host replace the URL's own.
         /// </summary>
-        private static byte[] SendRequest(string url, byte[] body, string accessToken, NameValueCollection headers = null)
+        public static string GetApiUrl(string url)
         {
             string baseUrl = Environment.GetEnvironmentVariable(API_URL_SETTING);
             if (!string.IsNullOrEmpty(baseUrl))
@@ -645,6 +645,15 @@ namespace Talnotia.Bridge.Service
                 int path = url.IndexOf('/', url.IndexOf("://") + 3);
                 url = baseUrl.TrimEnd('/') + (path < 0 ? "/" : url.Substring(path));
             }
+            return url;
+        }
+
+        /// <summary>
+        /// The helper that the requests go through. Failures arrive as E005.
+        /// </summary>
+        private static byte[] SendRequest(string url, byte[] body, string accessToken, NameValueCollection headers = null)
+        {
+            url = GetApiUrl(url);
             try
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;

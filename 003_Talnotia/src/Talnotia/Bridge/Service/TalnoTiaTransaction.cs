@@ -1519,7 +1519,7 @@ namespace Talnotia.Bridge.Service
                     }
                     // CallUpdateForm End
 
-                    var url = "https://api.talnotia.example/terminal_application_get_complete";
+                    var url = DBUtils.GetApiUrl("https://api.talnotia.example/terminal_application_get_complete");
                     string prog_name = Environment.GetEnvironmentVariable("program_name");
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
