@@ -462,6 +462,17 @@ namespace ElviZa
                 HttpListenerRequest request = context.Request;
                 HttpListenerResponse response = context.Response;
 
+                // A browser names the page that sends the request; only the origins listed in
+                // AppSettings\AllowedOrigins (comma separated) may run a job.
+                string origin = request.Headers.Get("Origin");
+                if (origin != null && Array.IndexOf(("" + DBUtils.ReadRegistry("AppSettings", "AllowedOrigins")).Split(','), origin) < 0)
+                {
+                    DBUtils.WriteLog("Origin not allowed : " + origin, EventLogEntryType.Warning);
+                    response.StatusCode = 403;
+                    response.Close();
+                    continue;
+                }
+
                 if (request.HttpMethod == "OPTIONS") { 
                     response.AppendHeader("Access-Control-Allow-Origin", "*");
                     response.AppendHeader("Access-Control-Allow-Methods", "POST");
@@ -474,7 +485,7 @@ namespace ElviZa
                 }
                 else
                 {
-                    program_name = request.Headers.Get("program_name");
+                    program_name = request.Headers.Get("program-name") ?? request.Headers.Get("program_name");
 
                     Environment.SetEnvironmentVariable("program_name", program_name);
 
@@ -652,7 +663,7 @@ namespace ElviZa
 
                                         responseString = TalnoTiaTransaction.Refund(refundParams.db_ref_no, refundParams.amount, refundParams.rrn);
 
-                                    this.ReturnResponse(response, responseString, true, service_name);
+                                    this.ReturnResponse(response, responseString, true, service_name, refundParams.db_ref_no);
                                     continue;
                                 case "cashBackTransaction":
                                     DBJsonStructure.JsonCashBackStructure cashBackParams = new DBJsonStructure.JsonCashBackStructure();
@@ -678,7 +689,7 @@ namespace ElviZa
 
                                     responseString = TalnoTiaTransaction.CashBack(cashBackParams.db_ref_no, cashBackParams.amount);
 
-                                    this.ReturnResponse(response, responseString, true, service_name);
+                                    this.ReturnResponse(response, responseString, true, service_name, cashBackParams.db_ref_no);
                                     continue;
                                 case "getLastTransaction":
                                     responseString = TalnoTiaTransaction.GetLastTxn();
@@ -782,7 +793,7 @@ namespace ElviZa
                                     if (this.CleanReadBonusCardParams(bonusParams, response))
                                     {
                                         responseString = TalnoTiaTransaction.ReadBonusCard(bonusParams.db_ref_no, bonusParams.bonus_card_type);
-                                        this.ReturnResponse(response, responseString, true, service_name);
+                                        this.ReturnResponse(response, responseString, true, service_name, bonusParams.db_ref_no);
                                     }
                                     continue;                                    
                                 default:
@@ -798,6 +809,10 @@ namespace ElviZa
                                                                 new JObject(new JProperty("ErrorCode", "E099"), new JProperty("ErrorMessage", "Параметр буруу байна"))))))).ToString();
 
                         this.ReturnResponse(response, responseString, false, "service name hooson");
+                    }
+                    else
+                    {
+                        this.ReturnResponse(response, strResult);
                     }
                 }
 

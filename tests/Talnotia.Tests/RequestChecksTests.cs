@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Talnotia.Bridge.Service;
@@ -36,14 +37,46 @@ namespace Talnotia.Tests
         }
 
         [Fact]
-        public void CorsPreflight()
+        public void CorsPreflightAndOrigins()
+        {
+            Assert.Equal("*", Options(null).Headers["Access-Control-Allow-Origin"]);
+            Assert.Equal("POST", Options(null).Headers["Access-Control-Allow-Methods"]);
+
+            // A page from an origin that the shop did not allow runs no job.
+            WebException preflight = Assert.Throws<WebException>(() => Options("http://shop.example"));
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)preflight.Response).StatusCode);
+            HttpWebRequest post = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:27028/");
+            post.Method = "POST";
+            post.Headers.Add("Origin", "http://shop.example");
+            using (StreamWriter writer = new StreamWriter(post.GetRequestStream()))
+            {
+                writer.Write("{\"service_name\": \"getInfo\", \"service_params\": {}}");
+            }
+            WebException job = Assert.Throws<WebException>(() => post.GetResponse());
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)job.Response).StatusCode);
+
+            DBUtils.SetRegistry("AppSettings", "AllowedOrigins", "http://pos.example,http://shop.example");
+            try
+            {
+                Assert.Equal("POST", Options("http://shop.example").Headers["Access-Control-Allow-Methods"]);
+            }
+            finally
+            {
+                DBUtils.SetRegistry("AppSettings", "AllowedOrigins", "");
+            }
+        }
+
+        private static WebResponse Options(string origin)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:27028/");
             request.Method = "OPTIONS";
+            if (origin != null)
+            {
+                request.Headers.Add("Origin", origin);
+            }
             using (WebResponse response = request.GetResponse())
             {
-                Assert.Equal("*", response.Headers["Access-Control-Allow-Origin"]);
-                Assert.Equal("POST", response.Headers["Access-Control-Allow-Methods"]);
+                return response;
             }
         }
 

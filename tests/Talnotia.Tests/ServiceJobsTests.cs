@@ -105,14 +105,19 @@ namespace Talnotia.Tests
         public void RefundOfASale()
         {
             JObject sale = Sale("900");
-            JObject refund = Approved("refundTransaction", new { rrn = (string)sale["rrn"], db_ref_no = NewRef(), amount = "400" });
+            string refNo = NewRef();
+            JObject refund = Approved("refundTransaction", new { rrn = (string)sale["rrn"], db_ref_no = refNo, amount = "400" });
             Assert.Equal("400.00", (string)refund["amount"]);
+            JObject twice = _bridge.Post("refundTransaction", new { rrn = (string)sale["rrn"], db_ref_no = refNo, amount = "400" });
+            Assert.Equal("E027", (string)twice["response"]["Exception"]["ErrorCode"]);
         }
 
         [Fact]
         public void CashBack()
         {
-            Assert.Equal("5,000.00", (string)Approved("cashBackTransaction", new { amount = "5000", db_ref_no = NewRef() })["amount"]);
+            string refNo = NewRef();
+            Assert.Equal("5,000.00", (string)Approved("cashBackTransaction", new { amount = "5000", db_ref_no = refNo })["amount"]);
+            Assert.Contains(refNo, DBUtils.ReadRegistry("AppSettings", "LastSuccessTxn"));
         }
 
         [Fact]
@@ -178,8 +183,10 @@ namespace Talnotia.Tests
         [Fact]
         public void ReadBonusCard()
         {
-            JObject card = Approved("readBonusCard", new { db_ref_no = NewRef(), bonus_card_type = "loyalty" });
+            string refNo = NewRef();
+            JObject card = Approved("readBonusCard", new { db_ref_no = refNo, bonus_card_type = "loyalty" });
             Assert.StartsWith("9496", (string)card["bonus_card_no"]);
+            Assert.Contains(refNo, DBUtils.ReadRegistry("AppSettings", "LastSuccessTxn"));
         }
 
         [Fact]
