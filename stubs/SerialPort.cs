@@ -376,6 +376,11 @@ namespace System.IO.Ports
                     {
                         return Reply(cmd, "DB27", "012");
                     }
+                    if (S("remote_update") == "off")
+                    {
+                        // Remote update is switched off in the terminal's own settings.
+                        return Reply(cmd, "DB27", "005");
+                    }
                     _st["pending_version"] = Get(req, "DBA2");
                     _st["update_parts"] = new JArray();
                     Save();
@@ -425,6 +430,11 @@ namespace System.IO.Ports
                 case 0x86:
                     return Reply(cmd, "DB27", "000", "D876", Get(req, "D876"), "D877", S("card.card_uid"));
                 case 0x87:
+                    if (S("card.register_no") == "")
+                    {
+                        // No identity card in the reader: the terminal keeps waiting for one.
+                        return null;
+                    }
                     return Reply(cmd, "DB27", "000", "D871", S("card.register_no"), "D872", S("card.last_name"), "D873", S("card.first_name"));
                 case 0x81:
                     _relay = new Relay { Cmd = cmd, Req = req, Deadline = DateTime.Now.AddSeconds(60) };

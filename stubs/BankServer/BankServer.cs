@@ -262,6 +262,11 @@ public class BankServer
     {
         lock (_sync)
         {
+            // A reader serves one terminal only.
+            if (_terminals.Values.Any(x => x != t && x.ReaderId == Str(hdr, "reader_id")))
+            {
+                return Error("Энэ төхөөрөмж өөр терминалд бүртгэлтэй байна.", "E_READER");
+            }
             t.MacAddress = Str(hdr, "mac_address");
             t.ReaderId = Str(hdr, "reader_id");
         }
@@ -450,9 +455,11 @@ public class BankServer
             .Concat(DBUtils.tagToTLV("DBC5", DBUtils.byteToString(key), true))
             .Concat(DBUtils.tagToTLV("DB29", t.Id, false)).ToArray();
         byte[] reply = DBUtils.prepareTxnData(payload, DBUtils.prepareMsgData(payload, 0x92), 1);
+        // The frame's hex text is padded with null characters up to the next whole block.
+        string text = DBUtils.byteToString(reply);
         return Ok(new JObject
         {
-            ["ecr_data"] = Seal(DBUtils.byteToString(reply), t.NetworkKey),
+            ["ecr_data"] = Seal(text.PadRight(text.Length / 32 * 32 + 32, '\0'), t.NetworkKey),
             ["_id"] = RandomHex(12),
             ["response_msg"] = ResponseMsg("000")
         });

@@ -69,6 +69,12 @@ namespace Talnotia.Tests
             }
         }
 
+        /// <summary>Where the stand-in terminal keeps its state (settings, card, journal) between calls.</summary>
+        public string TerminalStatePath
+        {
+            get { return Path.Combine(Path.GetTempPath(), "talnotia-terminal-" + Port + ".json"); }
+        }
+
         /// <summary>POSTs a request to the service as the POS does.</summary>
         public JObject Post(string serviceName, object serviceParams)
         {

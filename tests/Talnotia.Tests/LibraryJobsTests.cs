@@ -1,3 +1,4 @@
+using System.IO;
 using Newtonsoft.Json.Linq;
 using Talnotia.Bridge.Service;
 using Xunit;
@@ -40,6 +41,30 @@ namespace Talnotia.Tests
             JObject refused = JObject.Parse(TalnoTiaTransaction.Initialize("C-1001", "R-2001", BridgeFixture.Email, "wrong", _bridge.Port));
             Assert.False((bool)refused["status"]);
             Assert.Equal("Нэвтрэх нэр эсвэл нууц үг буруу байна.", (string)refused["response"]);
+
+            // The bank refuses to complete a second terminal on the same reader.
+            string[] keys = { "DBSettings", "data", "AppSettings", "Indexes", "AppSettings", "terminalID" };
+            string[] saved = new string[keys.Length / 2];
+            for (int i = 0; i < saved.Length; i++)
+            {
+                saved[i] = DBUtils.ReadRegistry(keys[2 * i], keys[2 * i + 1]);
+            }
+            string state = File.ReadAllText(_bridge.TerminalStatePath);
+            DBUtils.SetRegistry("DBSettings", "data", "");
+            try
+            {
+                JObject incomplete = JObject.Parse(TalnoTiaTransaction.Initialize("C-1002", "R-2002", BridgeFixture.Email, BridgeFixture.Password, _bridge.Port));
+                Assert.False((bool)incomplete["status"], incomplete.ToString());
+                Assert.Equal("Энэ төхөөрөмж өөр терминалд бүртгэлтэй байна.", (string)incomplete["response"]);
+            }
+            finally
+            {
+                for (int i = 0; i < saved.Length; i++)
+                {
+                    DBUtils.SetRegistry(keys[2 * i], keys[2 * i + 1], saved[i]);
+                }
+                File.WriteAllText(_bridge.TerminalStatePath, state);
+            }
         }
 
         [Fact]
@@ -83,6 +108,25 @@ namespace Talnotia.Tests
 
             JObject again = TalnoTiaTransaction.PinPadUpdate();
             Assert.Equal("Одоогоор програмын шинэ хувилбар гараагүй байна.", (string)again["response"]);
+
+            // A terminal whose remote update is switched off refuses update mode: the update fails.
+            string version = _bridge.Server.AvailableVersion;
+            string state = File.ReadAllText(_bridge.TerminalStatePath);
+            JObject locked = JObject.Parse(state);
+            locked["remote_update"] = "off";
+            File.WriteAllText(_bridge.TerminalStatePath, locked.ToString());
+            _bridge.Server.AvailableVersion = (int.Parse(version) + 1).ToString();
+            try
+            {
+                JObject refused = TalnoTiaTransaction.PinPadUpdate();
+                Assert.False((bool)refused["status"], refused.ToString());
+                Assert.Equal(DBConstants.ResponseCodeMap["005"], (string)refused["response"]);
+            }
+            finally
+            {
+                _bridge.Server.AvailableVersion = version;
+                File.WriteAllText(_bridge.TerminalStatePath, state);
+            }
         }
     }
 }

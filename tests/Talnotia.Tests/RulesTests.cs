@@ -80,30 +80,79 @@ namespace Talnotia.Tests
         }
 
         [Fact]
-        public void ReplyWithAnotherCommandGivesE010()
+        public void ReplyHandlerEndsTheCallOnEveryReply()
+        {
+            byte[] ping = Frame(0x70);
+            // A reply with another command than the request's gives E010.
+            JObject other = HandleReply(0x01, (transaction, port) =>
+            {
+                port.GetType().GetMethod("Write").Invoke(port, new object[] { ping, 0, ping.Length });
+                Assert.Equal(0x06, port.GetType().GetMethod("ReadByte").Invoke(port, null));
+                Attach(transaction, port);
+            });
+            Assert.Equal("E010", (string)other["response"]["Exception"]["ErrorCode"]);
+
+            // A reply whose first chunk is a single byte is put together again.
+            byte[] reply = Frame(0x70, DBUtils.tagToTLV("DB27", "000", false));
+            JObject split = HandleReply(0x70, (transaction, port) =>
+            {
+                Attach(transaction, port);
+                port.GetType().GetMethod("Deliver", Private).Invoke(port, new object[] { reply.Take(1).ToArray() });
+                Thread.Sleep(200);
+                port.GetType().GetMethod("Deliver", Private).Invoke(port, new object[] { reply.Skip(1).ToArray() });
+            });
+            Assert.Equal("000", (string)split["response"]["response_code"]);
+
+            // A frame whose LRC fails gives E010 too, from the port's own thread.
+            reply[7] ^= 0x10;
+            JObject badLrc = HandleReply(0x70, (transaction, port) =>
+            {
+                Attach(transaction, port);
+                port.GetType().GetMethod("Deliver", Private).Invoke(port, new object[] { reply });
+            });
+            Assert.Equal("E010", (string)badLrc["response"]["Exception"]["ErrorCode"]);
+
+            // RaiseEvent hands the reply that waits at the port to the handler.
+            JObject raised = HandleReply(0x70, (transaction, port) =>
+            {
+                port.GetType().GetMethod("Write").Invoke(port, new object[] { ping, 0, ping.Length });
+                Assert.Equal(0x06, port.GetType().GetMethod("ReadByte").Invoke(port, null));
+                for (int i = 0; i < 100 && (int)port.GetType().GetProperty("BytesToRead").GetValue(port) == 0; i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Thread.Sleep(100);
+                transaction.RaiseEvent();
+            });
+            Assert.True((bool)raised["status"], raised.ToString());
+            Assert.Equal("TALNOTIA_POS", (string)raised["response"]["term_app_name"]);
+        }
+
+        /// <summary>Opens the port for a call that waits for command, lets send start the reply, and gives the call's result.</summary>
+        private JObject HandleReply(byte command, Action<DBTransaction, object> send)
         {
             DBTransaction transaction = new DBTransaction("T-2");
             AutoResetEvent wait = new AutoResetEvent(false);
             transaction.OpenSerialPort(_bridge.Port);
             try
             {
-                typeof(DBTransaction).GetField("_command", Private).SetValue(transaction, (byte)0x01);
+                typeof(DBTransaction).GetField("_command", Private).SetValue(transaction, command);
                 typeof(DBTransaction).GetField("_wait", Private).SetValue(transaction, wait);
                 // The port is the stand-in's SerialPort, whose name clashes with System's here.
-                object port = typeof(DBTransaction).GetField("_serialPort", Private).GetValue(transaction);
-                byte[] ping = Frame(0x70);
-                port.GetType().GetMethod("Write").Invoke(port, new object[] { ping, 0, ping.Length });
-                Assert.Equal(0x06, port.GetType().GetMethod("ReadByte").Invoke(port, null));
-                EventInfo dataReceived = port.GetType().GetEvent("DataReceived");
-                dataReceived.AddEventHandler(port, Delegate.CreateDelegate(dataReceived.EventHandlerType, transaction, "DataReceivedHandler"));
-
+                send(transaction, typeof(DBTransaction).GetField("_serialPort", Private).GetValue(transaction));
                 Assert.True(wait.WaitOne(10000));
-                Assert.Equal("E010", (string)transaction._jsonResponse["response"]["Exception"]["ErrorCode"]);
+                return transaction._jsonResponse;
             }
             finally
             {
                 transaction.CloseSerialPort();
             }
+        }
+
+        private static void Attach(DBTransaction transaction, object port)
+        {
+            EventInfo dataReceived = port.GetType().GetEvent("DataReceived");
+            dataReceived.AddEventHandler(port, Delegate.CreateDelegate(dataReceived.EventHandlerType, transaction, "DataReceivedHandler"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -141,6 +142,21 @@ namespace Talnotia.Tests
         public void CitizenIdentityCard()
         {
             Assert.Equal("УБ90010112", (string)Approved("getCitizenIdentityCard", new { })["register_no"]);
+
+            // With no card in the reader the terminal never answers: the call ends with E017 after its wait.
+            string state = File.ReadAllText(_bridge.TerminalStatePath);
+            JObject noCard = JObject.Parse(state);
+            noCard["card"]["register_no"] = "";
+            File.WriteAllText(_bridge.TerminalStatePath, noCard.ToString());
+            try
+            {
+                JObject waited = _bridge.Post("getCitizenIdentityCard", new { });
+                Assert.Equal("E017", (string)waited["response"]["Exception"]["ErrorCode"]);
+            }
+            finally
+            {
+                File.WriteAllText(_bridge.TerminalStatePath, state);
+            }
         }
 
         [Fact]

@@ -905,8 +905,9 @@ namespace Talnotia.Bridge.Service
 
             if (isSuccess == 0x06)
             {
-                // The handler subscribes only after an ACK. Each exit path in DataReceivedHandler
-                // unsubscribes again.
+                // The handler subscribes only after an ACK, once even when a relay sends from
+                // inside it. Each exit path in DataReceivedHandler unsubscribes again.
+                this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
                 this._serialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
                 this._dataReceiving = false;
                 return null;
@@ -1188,9 +1189,14 @@ namespace Talnotia.Bridge.Service
                     }
 
                     DBUtils.WriteLog("_refNo : " + _refNo + "\nLRC Fail DataReceivedHandler", EventLogEntryType.Error, category: 10);
-                    // This throw happens inside the event handler. The _wait event is not set on
-                    // this path, so any waiter gets no signal from it.
-                    throw new DBExceptions.DBTransactionException("E010");
+                    this._jsonResponse = new JObject(
+                        new JProperty("status", false),
+                        new JProperty("response", (new DBExceptions.DBTransactionException("E010")).ToJson())
+                    );
+
+                    this._wait.Set();
+                    this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    return;
                 }
 
                 // If the frame will not decode into tags, a reply carrying DB27 "D05" is sent
@@ -1231,7 +1237,17 @@ namespace Talnotia.Bridge.Service
 
                     this._txnData.Clear();
                     this._txnData.Add((byte[])(tmpDataB));
-                    this.SendMsgToTerminal();
+                    DBExceptions.DBTransactionException sendResult = this.SendMsgToTerminal();
+                    if (sendResult != null)
+                    {
+                        this._jsonResponse = new JObject(
+                            new JProperty("status", false),
+                            new JProperty("response", sendResult.ToJson())
+                        );
+
+                        this._wait.Set();
+                        this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    }
                     return;
                 }
 
@@ -1389,9 +1405,8 @@ namespace Talnotia.Bridge.Service
                         }
 
                         String byteData = DBUtils.Decrypt(ecrData.Substring(6, ecrData.Length - 6), aesKey, true);
-                        // String.Replace returns a new string, so this line leaves byteData
-                        // unchanged.
-                        byteData.Replace("\0", string.Empty);
+                        // The bank pads the frame's hex text with null characters.
+                        byteData = byteData.Replace("\0", string.Empty);
 
                         this._txnData.Clear();
                         this._txnData.Add(DBUtils.HexToByteArray(byteData));
@@ -1483,11 +1498,11 @@ namespace Talnotia.Bridge.Service
         }
 
         /// <summary>
-        /// This calls itself, so any call overflows the stack.
+        /// Runs the reply handler on the data already waiting at the port.
         /// </summary>
         public void RaiseEvent()
         {
-            this.RaiseEvent();
+            this.DataReceivedHandler(this._serialPort, null);
         }
 
         /// <summary>

@@ -183,6 +183,14 @@ namespace Talnotia.Bridge.Service
 
                         return jsonResponse.ToString();
                     }
+
+                    if (("" + completeResult["status_code"]).ToLower() != "ok")
+                    {
+                        return new JObject(
+                            new JProperty("status", false),
+                            new JProperty("response", completeResult["msg"]["body"].ToString())
+                        ).ToString();
+                    }
                 }
                 else
                 {
@@ -519,8 +527,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.voidTransaction(traceNum, refNo, terminalId, merchantId , autoResetEvent, password);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Void Time OUT db_ref_no : " + refNo, EventLogEntryType.Error);
+                    }
 
                 }
                 catch (DBTransactionException ex)
@@ -598,8 +611,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.refundTransaction(refNo, amount, rrn, terminalId, merchantId , autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Refund Time OUT db_ref_no : " + refNo, EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -671,8 +689,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.cashBackTransaction(refNo, amount, terminalId, merchantId , autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Cash Back Time OUT db_ref_no : " + refNo, EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -734,8 +757,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.getLastTransaction(terminalId, merchantId ,autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Last Txn Time OUT", EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -846,8 +874,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.getCitizenIdentityCard(terminalId, merchantId ,autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Citizen Identity Card Time OUT", EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -912,8 +945,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.readCardByNFC(nfc_card_type, terminalId, merchantId ,autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("NFC Time OUT", EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -979,8 +1017,13 @@ namespace Talnotia.Bridge.Service
                     DBUtils.CleanTag(tagList);
                     dBTransaction.readBonusCard(refNo, bonus_card_type, terminalId, merchantId ,autoResetEvent);
 
-                    autoResetEvent.WaitOne(180000, true);
-                    jsonResult = dBTransaction._jsonResponse;
+                    if (autoResetEvent.WaitOne(180000, true)) {
+                        jsonResult = dBTransaction._jsonResponse;
+                    } else {
+                        jsonResult["status"] = false;
+                        jsonResult["response"] = new DBTransactionException("E017").ToJson();
+                        DBUtils.WriteLog("Bonus Card Time OUT db_ref_no : " + refNo, EventLogEntryType.Error);
+                    }
                 }
                 catch (DBTransactionException ex)
                 {
@@ -1554,18 +1597,18 @@ namespace Talnotia.Bridge.Service
 
                     try
                     {
-                        HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
-                        HttpWebResponse responseLast = (HttpWebResponse)webRequest.GetResponse();
+                        using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
+                        using (HttpWebResponse responseLast = (HttpWebResponse)webRequest.GetResponse()) { }
                     }
                     catch (Exception ex)
                     {
                         DBUtils.WriteLog(ex.ToString(), EventLogEntryType.Error);
                     }
                 } else {
-                    var responseMsg = DBConstants.ResponseCodeMap[(serverResultPinPad["response_code"]).ToString()].ToString();
+                    var responseMsg = "" + (DBConstants.ResponseCodeMap[(serverResultPinPad["response_code"]).ToString()] ?? serverResultPinPad["response_code"]);
                     serverResultPinPad = new JObject(
-                        new JProperty("status", true),
-                        new JProperty("response", "Програмын шинэ хувилбар гараагүй байна.")
+                        new JProperty("status", false),
+                        new JProperty("response", responseMsg)
                     );
 
                 }
