@@ -1,6 +1,6 @@
 // STAND-IN: the card terminal on its serial port. Mono's System.IO.Ports.SerialPort cannot open a
 // port here and never raises DataReceived, so this file replaces it in builds that are not on
-// Windows (see 003_Talnotia/Talnotia.csproj). Behind the port sits a simulated terminal
+// Windows (see Talnotia/Talnotia.csproj). Behind the port sits a simulated terminal
 // (StubTerminal) that answers each frame from the request's tags. Only the members that the
 // bridge calls are here.
 using System.Collections.Generic;
