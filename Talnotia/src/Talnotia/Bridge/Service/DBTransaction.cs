@@ -642,7 +642,6 @@ namespace Talnotia.Bridge.Service
         private void prepareMsgData(byte command = 0)
         {
             this._msgData.Clear();
-            int len = 2; // Number of bytes for "Word Count" header
             byte cmd = 0;
             if (command == 0)
             {
@@ -653,12 +652,10 @@ namespace Talnotia.Bridge.Service
                 cmd = 0x99;
             }
 
-            byte[] rData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._appData, (a) => a));
-            int lengthRData = rData.Length;
+            byte[] rData = this._appData.SelectMany(a => a).ToArray();
 
-            byte[] tData = new byte[rData.Length + len];
-            tData = DBUtils.prepareMsgData(rData, cmd);
-            this._msgData.Add((byte[])(tData));
+            byte[] tData = DBUtils.prepareMsgData(rData, cmd);
+            this._msgData.Add(tData);
         }
 
         /// <summary>
@@ -669,19 +666,23 @@ namespace Talnotia.Bridge.Service
         {
             this._txnData.Clear();
 
-            byte[] rData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._msgData, (a) => a));
+            byte[] rData = this._msgData.SelectMany(a => a).ToArray();
             int STX = 1;
-            int lengthData = rData.Length;
 
-            byte[] tData = new byte[rData.Length + 5];
-            tData = DBUtils.prepareTxnData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._appData, (a) => a)), rData, STX);
-            this._txnData.Add((byte[])tData);
+            byte[] tData = DBUtils.prepareTxnData(this._appData.SelectMany(a => a).ToArray(), rData, STX);
+            this._txnData.Add(tData);
         }
 
 
+        /// <summary>
+        /// The frame check that decides ACK or NAK. It requires at least 5 bytes, an STX (0x01) at
+        /// index 0 and 0x01 again at index 4. The LRC is the XOR of every byte from index 1 up to
+        /// the second-to-last byte, and it must equal the final byte. For example, for a frame
+        /// whose bytes 1..n-2 XOR to 0x3C, the last byte must be 0x3C.
+        /// </summary>
         public Boolean ReceivedDataLRCCheck()
         {
-            byte[] rData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
+            byte[] rData = this._recData.SelectMany(a => a).ToArray();
 
             if (rData.Length < 5)
             {
@@ -721,7 +722,7 @@ namespace Talnotia.Bridge.Service
         /// </summary>
         private JObject ReceivedDataToJson()
         {
-            byte[] rData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
+            byte[] rData = this._recData.SelectMany(a => a).ToArray();
             int index = 6;
 
             var tLength = this._wordCount - 3;
@@ -852,7 +853,7 @@ namespace Talnotia.Bridge.Service
         private DBExceptions.DBTransactionException SendMsgToTerminal()
         {
             byte isSuccess = 0;
-            byte[] rData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._txnData, (a) => a));
+            byte[] rData = this._txnData.SelectMany(a => a).ToArray();
 
             try
             {
@@ -907,8 +908,8 @@ namespace Talnotia.Bridge.Service
             {
                 // The handler subscribes only after an ACK, once even when a relay sends from
                 // inside it. Each exit path in DataReceivedHandler unsubscribes again.
-                this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
-                this._serialPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
+                this._serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
                 this._dataReceiving = false;
                 return null;
             }
@@ -983,7 +984,7 @@ namespace Talnotia.Bridge.Service
             }
 
             this._recData.Clear();
-            this._recData.Add((byte[])(receivedByte.ToArray()));
+            this._recData.Add(receivedByte.ToArray());
 
             Console.WriteLine("RECEIVED DATA : " + DBUtils.byteToString(receivedByte.ToArray()));
             Console.WriteLine("RECEIVED DATA LENGTH : " + receivedByte.ToArray().Length);
@@ -1035,7 +1036,7 @@ namespace Talnotia.Bridge.Service
                 int remainingCount = _bytesToReadCount - _bytesReadedCount;
                 byte[] tempData = new byte[remainingCount];
                 Array.Copy(receivedData, 0, tempData, 0, remainingCount);
-                _recData.Add((byte[])(tempData));
+                _recData.Add(tempData);
 
                 _dataReceiving = false;
                 _bytesReadedCount = _bytesToReadCount;
@@ -1044,11 +1045,11 @@ namespace Talnotia.Bridge.Service
             else if (_bytesToReadCount > realReceivedBytes)
             {
                 _bytesReadedCount += byteLength;
-                _recData.Add((byte[])(receivedData));
+                _recData.Add(receivedData);
             }
             else
             {
-                _recData.Add((byte[])(receivedData));
+                _recData.Add(receivedData);
 
                 _dataReceiving = false;
                 _bytesReadedCount = _bytesToReadCount;
@@ -1066,7 +1067,7 @@ namespace Talnotia.Bridge.Service
         /// </summary>
         private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
-            System.IO.Ports.SerialPort spL = (SerialPort)sender;
+            SerialPort spL = (SerialPort)sender;
 
             int receivedLength = 0;
             try
@@ -1107,7 +1108,7 @@ namespace Talnotia.Bridge.Service
                 else
                 {
                     _bytesReadedCount += receivedLength;
-                    this._recData.Add((byte[])(receivedData));
+                    this._recData.Add(receivedData);
                 }
             }
             else if (_bytesReadedCount < 3)
@@ -1117,7 +1118,7 @@ namespace Talnotia.Bridge.Service
                 var temp = receivedLength + _bytesReadedCount;
                 if (temp > 2)
                 {
-                    var convertedRecData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
+                    var convertedRecData = this._recData.SelectMany(a => a).ToArray();
                     byte[] lowLevelData = new byte[temp];
                     Array.Copy(convertedRecData, 0, lowLevelData, 0, convertedRecData.Length);
                     Array.Copy(receivedData, 0, lowLevelData, convertedRecData.Length, receivedLength);
@@ -1129,7 +1130,7 @@ namespace Talnotia.Bridge.Service
                 else
                 {
                     _bytesReadedCount += receivedLength;
-                    this._recData.Add((byte[])(receivedData));
+                    this._recData.Add(receivedData);
                 }
             }
             else
@@ -1139,7 +1140,6 @@ namespace Talnotia.Bridge.Service
 
 
             // RECEIVED DATA ready to prepare data OR DataReceived again from terminal
-            var temCheckData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
 
             // The counters are reset before the LRC result is acted on, so the next frame starts
             // from zero even if this one is NAKed.
@@ -1165,7 +1165,7 @@ namespace Talnotia.Bridge.Service
                         );
 
                         this._wait.Set();
-                        this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                        this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                         return;
                     }
                 }
@@ -1184,7 +1184,7 @@ namespace Talnotia.Bridge.Service
                         );
 
                         this._wait.Set();
-                        this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                        this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                         return;
                     }
 
@@ -1195,48 +1195,48 @@ namespace Talnotia.Bridge.Service
                     );
 
                     this._wait.Set();
-                    this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                     return;
                 }
 
                 // If the frame will not decode into tags, a reply carrying DB27 "D05" is sent
                 // back. Its command is the paired opposite of the last one received (0x91<->0x92,
                 // 0x98<->0x99).
-                JObject recvDataA;
+                JObject recvJson;
                 try
                 {
-                    recvDataA = this.ReceivedDataToJson();
+                    recvJson = this.ReceivedDataToJson();
                 }
                 catch (Exception)
                 {
                     List<byte[]> tmpData = new List<byte[]>();
-                    byte[] DB81font = DBUtils.tagToTLV("DB81", _refNo, false);
-                    tmpData.Add(DB81font);
+                    byte[] DB81 = DBUtils.tagToTLV("DB81", _refNo, false);
+                    tmpData.Add(DB81);
                     byte[] DB27 = DBUtils.tagToTLV("DB27", "D05", false);
                     tmpData.Add(DB27);
                     byte tmpCmd = this._last_command;
-                    if (this._last_command == ((byte)0x92))
+                    if (this._last_command == 0x92)
                     {
-                        tmpCmd = (byte)0x91;
+                        tmpCmd = 0x91;
                     }
-                    else if (this._last_command == ((byte)0x91))
+                    else if (this._last_command == 0x91)
                     {
-                        tmpCmd = (byte)0x92;
+                        tmpCmd = 0x92;
                     }
-                    else if (this._last_command == ((byte)0x99))
+                    else if (this._last_command == 0x99)
                     {
-                        tmpCmd = (byte)0x98;
+                        tmpCmd = 0x98;
                     }
-                    else if (this._last_command == ((byte)0x98))
+                    else if (this._last_command == 0x98)
                     {
-                        tmpCmd = (byte)0x99;
+                        tmpCmd = 0x99;
                     }
 
-                    byte[] tmpDataA = DBUtils.prepareMsgData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(tmpData, (a) => a)), tmpCmd);
-                    byte[] tmpDataB = DBUtils.prepareTxnData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(tmpData, (a) => a)), tmpDataA, 3);
+                    byte[] tmpMsgData = DBUtils.prepareMsgData(tmpData.SelectMany(a => a).ToArray(), tmpCmd);
+                    byte[] tmpTxnData = DBUtils.prepareTxnData(tmpData.SelectMany(a => a).ToArray(), tmpMsgData, 3);
 
                     this._txnData.Clear();
-                    this._txnData.Add((byte[])(tmpDataB));
+                    this._txnData.Add(tmpTxnData);
                     DBExceptions.DBTransactionException sendResult = this.SendMsgToTerminal();
                     if (sendResult != null)
                     {
@@ -1246,19 +1246,19 @@ namespace Talnotia.Bridge.Service
                         );
 
                         this._wait.Set();
-                        this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                        this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                     }
                     return;
                 }
 
-                var recvData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
+                var recvData = this._recData.SelectMany(a => a).ToArray();
 
                 // A 0x99 frame is an ISO request that the terminal wants relayed. The bank's reply
                 // goes back to the terminal as another 0x99 message, and the call then keeps
                 // waiting for the final response.
                 if (recvData[5] == 0x99)
                 {
-                    JObject response = this.SendISOToTalnoTia(recvDataA);
+                    JObject response = this.SendISOToTalnoTia(recvJson);
                     String isoData = "";
                     JsonDataStructure.JsonISOResponse retData = null;
                     string ret = null;
@@ -1311,10 +1311,10 @@ namespace Talnotia.Bridge.Service
                     // from the caller's arguments.
                     string encodedData = DBUtils.ReadRegistry("DBSettings", "data");
                     string decodedData = DBUtils.Decrypt(encodedData, DBUtils.GetPublicKey());
-                    JsonDataStructure.JsonRet respDataA = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
+                    JsonDataStructure.JsonRet dbSettings = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
 
-                    string terminalID = respDataA.terminal_ID;
-                    string merchantID = respDataA.merchant_ID;
+                    string terminalID = dbSettings.terminal_ID;
+                    string merchantID = dbSettings.merchant_ID;
                     prepareISOAppData(isoData, terminalID, merchantID, ret);
 
                     prepareMsgData(0x99);
@@ -1329,13 +1329,13 @@ namespace Talnotia.Bridge.Service
                         );
 
                         this._wait.Set();
-                        this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                        this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                         return;
                     }
                 }
                 else if (recvData[5] == 0x92)
                 {
-                    JObject response = this.SendECRDataToTalnoTia(recvDataA);
+                    JObject response = this.SendECRDataToTalnoTia(recvJson);
 
                     String ecrData = "";
                     JsonDataStructure.JsonECRResponse retData = null;
@@ -1381,10 +1381,10 @@ namespace Talnotia.Bridge.Service
                     {
                         string encodedData = DBUtils.ReadRegistry("DBSettings", "data");
                         string decodedData = DBUtils.Decrypt(encodedData, DBUtils.GetPublicKey());
-                        JsonDataStructure.JsonRet getArr = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
+                        JsonDataStructure.JsonRet dbSettings = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
 
                         // The first 32 characters of network_encryption_key form the base key.
-                        byte[] baseKey = DBUtils.stringToByteArray(getArr.network_encryption_key.ToString().Substring(0, 32));
+                        byte[] baseKey = DBUtils.stringToByteArray(dbSettings.network_encryption_key.ToString().Substring(0, 32));
 
                         // The first three 2-character groups of ecrData carry the key indexes.
                         // Decryption starts at character 6.
@@ -1421,7 +1421,7 @@ namespace Talnotia.Bridge.Service
                             );
 
                             this._wait.Set();
-                            this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                            this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                             return;
                         }
                     }
@@ -1430,16 +1430,16 @@ namespace Talnotia.Bridge.Service
                         // When the bank returned no ecr_data, a DB27 "D04" reply with command 0x92
                         // is sent to the terminal instead.
                         List<byte[]> tmpData = new List<byte[]>();
-                        byte[] DB81font = DBUtils.tagToTLV("DB81", _refNo, false);
-                        tmpData.Add(DB81font);
+                        byte[] DB81 = DBUtils.tagToTLV("DB81", _refNo, false);
+                        tmpData.Add(DB81);
                         byte[] DB27 = DBUtils.tagToTLV("DB27", "D04", false);
                         tmpData.Add(DB27);
 
-                        byte[] tmpDataA = DBUtils.prepareMsgData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(tmpData, (a) => a)), (byte)0x92);
-                        byte[] tmpDataB = DBUtils.prepareTxnData(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(tmpData, (a) => a)), tmpDataA, 3);
+                        byte[] tmpMsgData = DBUtils.prepareMsgData(tmpData.SelectMany(a => a).ToArray(), 0x92);
+                        byte[] tmpTxnData = DBUtils.prepareTxnData(tmpData.SelectMany(a => a).ToArray(), tmpMsgData, 3);
 
                         this._txnData.Clear();
-                        this._txnData.Add((byte[])(tmpDataB));
+                        this._txnData.Add(tmpTxnData);
                         this.SendMsgToTerminal();
                         return;
                     }
@@ -1450,33 +1450,33 @@ namespace Talnotia.Bridge.Service
                 }
                 else if (recvData[5] == this._command)
                 {
-                    recvDataA["bank_mb_code"] = this._bank_mb_code;
-                    recvDataA["_id"] = this._mongoID;
+                    recvJson["bank_mb_code"] = this._bank_mb_code;
+                    recvJson["_id"] = this._mongoID;
 
                     if (this._lp_res_data != null)
                     {
-                        recvDataA["lp_res_data"] = this._lp_res_data;
+                        recvJson["lp_res_data"] = this._lp_res_data;
                     }
                     // 0x11 is settlement print. The BLOCK tags gathered during decoding are
                     // returned as "transactions".
                     if (_command == 0x11)
                     {
-                        recvDataA.Add("transactions", _settlData);
+                        recvJson.Add("transactions", _settlData);
                         this._jsonResponse = new JObject(
                         new JProperty("status", true),
-                        new JProperty("response", recvDataA)
+                        new JProperty("response", recvJson)
                     );
                     }
                     else
                     {
                         this._jsonResponse = new JObject(
                             new JProperty("status", true),
-                            new JProperty("response", recvDataA)
+                            new JProperty("response", recvJson)
                         );
                     }
 
                     this._wait.Set();
-                    this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                     return;
                 }
                 else
@@ -1489,7 +1489,7 @@ namespace Talnotia.Bridge.Service
                     );
 
                     this._wait.Set();
-                    this._serialPort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(DataReceivedHandler);
+                    this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                     return;
                 }
             }
@@ -1526,7 +1526,7 @@ namespace Talnotia.Bridge.Service
         /// </summary>
         private byte[] GetISOFromReceivedData()
         {
-            byte[] rawData = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(this._recData, (a) => a));
+            byte[] rawData = this._recData.SelectMany(a => a).ToArray();
             byte[] isoData = new byte[1];
 
             if (rawData.Length < 6)
@@ -1544,11 +1544,8 @@ namespace Talnotia.Bridge.Service
             // ISO data
             try
             {
-                byte[] wordCount = new byte[] { rawData[6], rawData[7] };
-
                 int isoLength = DBUtils.IntFromBCD(rawData[8]);
                 isoData = new byte[isoLength];
-                Array.Resize(ref isoData, isoLength);
 
 
                 Array.Copy(rawData, 9, isoData, 0, isoLength);
@@ -1611,9 +1608,9 @@ namespace Talnotia.Bridge.Service
 
             string encodedData = DBUtils.ReadRegistry("DBSettings", "data");
             string decodedData = DBUtils.Decrypt(encodedData, DBUtils.GetPublicKey());
-            JsonDataStructure.JsonRet getArr = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
+            JsonDataStructure.JsonRet dbSettings = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData);
 
-            byte[] aesKey = DBUtils.stringToByteArray(getArr.network_encryption_key.ToString().Substring(0, 32));
+            byte[] aesKey = DBUtils.stringToByteArray(dbSettings.network_encryption_key.ToString().Substring(0, 32));
 
             JObject response = null;
 
@@ -1642,8 +1639,8 @@ namespace Talnotia.Bridge.Service
 
             JObject hdr = new JObject(
                 new JProperty("ref_no", this._refNo),
-                new JProperty("terminal_ID", getArr.terminal_ID),
-                new JProperty("merchant_ID", getArr.merchant_ID),
+                new JProperty("terminal_ID", dbSettings.terminal_ID),
+                new JProperty("merchant_ID", dbSettings.merchant_ID),
                 new JProperty("iso_data_1", concatData)
             );
 
@@ -1706,9 +1703,9 @@ namespace Talnotia.Bridge.Service
             }
 
             string decodedData1 = DBUtils.Decrypt(DBUtils.ReadRegistry("DBSettings", "data"), DBUtils.GetPublicKey());
-            JsonDataStructure.JsonRet getArr = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData1);
+            JsonDataStructure.JsonRet dbSettings = JsonConvert.DeserializeObject<JsonDataStructure.JsonRet>(decodedData1);
 
-            byte[] aesKey = DBUtils.stringToByteArray(getArr.network_encryption_key.ToString().Substring(0, 32));
+            byte[] aesKey = DBUtils.stringToByteArray(dbSettings.network_encryption_key.ToString().Substring(0, 32));
 
             JObject response = null;
 
@@ -1737,8 +1734,8 @@ namespace Talnotia.Bridge.Service
 
             JObject hdr = new JObject(
                 new JProperty("ref_no", this._refNo),
-                new JProperty("terminal_ID", getArr.terminal_ID),
-                new JProperty("merchant_ID", getArr.merchant_ID),
+                new JProperty("terminal_ID", dbSettings.terminal_ID),
+                new JProperty("merchant_ID", dbSettings.merchant_ID),
                 new JProperty("ecr_data", concatData)
             );
 
@@ -1799,12 +1796,6 @@ namespace Talnotia.Bridge.Service
             return this.Execute();
         }
 
-        /// <summary>
-        /// The frame check that decides ACK or NAK. It requires at least 5 bytes, an STX (0x01) at
-        /// index 0 and 0x01 again at index 4. The LRC is the XOR of every byte from index 1 up to
-        /// the second-to-last byte, and it must equal the final byte. For example, for a frame
-        /// whose bytes 1..n-2 XOR to 0x3C, the last byte must be 0x3C.
-        /// </summary>
         public string refundTransaction(String refNo, String amount, String rrn, String terminal_id, string merchant_id, AutoResetEvent wait)
         {
             this._wait = wait;
@@ -1971,7 +1962,6 @@ namespace Talnotia.Bridge.Service
 
             // The order matters: config tags must be appended to _appData before the message and
             // frame are built from it.
-            string data = "";
             this.prepareConfigData();
             this.prepareMsgData();
             this.prepareTxnData();
@@ -1983,7 +1973,7 @@ namespace Talnotia.Bridge.Service
                 DBUtils.WriteLog("_refNo : " + _refNo + "\nresult is False", EventLogEntryType.Warning, category: 10);
                 throw returnResult;
             }
-            return data;
+            return "";
         }
 
         public void Dispose()
