@@ -187,7 +187,7 @@ namespace ElviZa
             decimal Amount = 0;
             try
             {
-                Amount = Decimal.Parse(saleParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US")); ;
+                Amount = Decimal.Parse(saleParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US"));
             }
             catch
             {
@@ -328,7 +328,7 @@ namespace ElviZa
             decimal Amount = 0;
             try
             {
-                Amount = Decimal.Parse(refundParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US")); ;
+                Amount = Decimal.Parse(refundParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US"));
             }
             catch
             {
@@ -366,7 +366,7 @@ namespace ElviZa
             decimal Amount = 0;
             try
             {
-                Amount = Decimal.Parse(cashBackParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US")); ;
+                Amount = Decimal.Parse(cashBackParams.amount, System.Globalization.NumberStyles.Number, new CultureInfo("en-US"));
             }
             catch
             {

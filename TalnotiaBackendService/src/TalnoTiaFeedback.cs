@@ -69,7 +69,7 @@ namespace Talnotia.Backend.Service
             }
             // jsonData must be a JSON object, and it is sent wrapped as {"hdr": ...}. Parse and
             // request errors are not caught here and reach the caller.
-            DBUtils.GetTalnotiaHttpResponse(new JObject(new JProperty("hdr", (JObject)JObject.Parse(jsonData))), _apiUrl, AccessToken);            
+            DBUtils.GetTalnotiaHttpResponse(new JObject(new JProperty("hdr", JObject.Parse(jsonData))), _apiUrl, AccessToken);            
         }
 
         public JObject LantatecLineComplete(string jsonData)
@@ -94,7 +94,7 @@ namespace Talnotia.Backend.Service
             }
 
             // This is parsed outside the try, so malformed jsonData throws to the caller.
-            JObject data = new JObject(new JProperty("hdr", (JObject)JObject.Parse(jsonData)));
+            JObject data = new JObject(new JProperty("hdr", JObject.Parse(jsonData)));
 
             try {                                            
                 response = DBUtils.GetTalnotiaHttpResponse(data, _apiUrl, AccessToken);

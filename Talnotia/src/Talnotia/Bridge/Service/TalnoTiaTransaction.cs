@@ -25,14 +25,13 @@ namespace Talnotia.Bridge.Service
 
         public static string SetMasterKey(string com1, string com2, string com3, string portNum)
         {
-            AutoResetEvent autoResetEvent = new AutoResetEvent(false);
             JObject jsonResponse;
-            int _strMSPCode = 1;
+            int stx = 1;
             try
             {
                 byte[] _msgbody = DBUtils.PrepareMasterKeyAppData(com1, com2, com3);
-                byte[] completion_info_field = DBUtils.prepareMsgData(_msgbody, 136);
-                byte[] _txndata = DBUtils.prepareTxnData(_msgbody, completion_info_field, _strMSPCode);
+                byte[] _msgdata = DBUtils.prepareMsgData(_msgbody, 0x88);
+                byte[] _txndata = DBUtils.prepareTxnData(_msgbody, _msgdata, stx);
                 jsonResponse = DBUtils.SendCmdToTerminal(_txndata , portNum);
              
             }
@@ -51,12 +50,11 @@ namespace Talnotia.Bridge.Service
 
         public static string Initialize(string contractNo, string requestNo, string email, string password, string portNum)
         {
-            AutoResetEvent autoResetEvent = new AutoResetEvent(false);
             string terminal_sn = "";
-            int _strMSPCode = 2;
+            int stx = 2;
             byte[] _msgbodyPing = DBUtils.PreparePingAppData();
-            byte[] completion_info_fieldPing = DBUtils.prepareMsgData(_msgbodyPing, 112);
-            byte[] _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, completion_info_fieldPing, _strMSPCode);
+            byte[] _msgdataPing = DBUtils.prepareMsgData(_msgbodyPing, 0x70);
+            byte[] _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, _msgdataPing, stx);
 
             try
             {
@@ -119,8 +117,8 @@ namespace Talnotia.Bridge.Service
                         DBUtils.SetRegistry("DBSettings", "data", dataReturn);
 
                         byte[] _msgbody = DBUtils.PrepareInitializeAppData(res.ret.terminal_ID, res.ret.merchant_ID, res.ret.merchant_name, res.ret.merchant_name_hex);
-                        byte[] completion_info_field = DBUtils.prepareMsgData(_msgbody, 137);
-                        byte[] _txndata = DBUtils.prepareTxnData(_msgbody, completion_info_field, _strMSPCode);
+                        byte[] _msgdata = DBUtils.prepareMsgData(_msgbody, 0x89);
+                        byte[] _txndata = DBUtils.prepareTxnData(_msgbody, _msgdata, stx);
                         terminal_sn = (DBUtils.SendCmdToTerminal(_txndata, portNum)["reader_id"]).ToString();
                         DBUtils.SetRegistry("AppSettings", "terminalID", res.ret.terminal_ID);
                         DBUtils.SetRegistry("AppSettings", "terminalSN", terminal_sn);
@@ -138,7 +136,6 @@ namespace Talnotia.Bridge.Service
                             new JProperty("status", false),
                             new JProperty("response", ex.ToJson())
                         );
-                        ex.ToJson();
                         DBUtils.WriteLog(ex.ToJson().ToString(), EventLogEntryType.Error);
                         return jsonResponse.ToString();
                     }
@@ -311,8 +308,8 @@ namespace Talnotia.Bridge.Service
         public static string EchoTest(string refNo, bool is_test = false)
         {
             byte[] _msgbody = DBUtils.PreparePingAppData();
-            byte[] completion_info_field = DBUtils.prepareMsgData(_msgbody, 112);
-            byte[] _txndata = DBUtils.prepareTxnData(_msgbody, completion_info_field, 1);
+            byte[] _msgdata = DBUtils.prepareMsgData(_msgbody, 0x70);
+            byte[] _txndata = DBUtils.prepareTxnData(_msgbody, _msgdata, 1);
 
             AutoResetEvent autoResetEvent = new AutoResetEvent(false);
             JObject jsonResult = new JObject();
@@ -794,9 +791,9 @@ namespace Talnotia.Bridge.Service
             {
                 string encryptedData = DBUtils.ReadRegistry("DBSettings", "data");
                 string _StrPublicKey = DBUtils.GetPublicKey(false);
-                JsonRet dbSettings_encrypt = JsonConvert.DeserializeObject<JsonRet>(DBUtils.Decrypt(encryptedData, _StrPublicKey));  
-                string merchantId = dbSettings_encrypt.merchant_ID; 
-                string terminalId = dbSettings_encrypt.terminal_ID;
+                JsonRet dbSettings = JsonConvert.DeserializeObject<JsonRet>(DBUtils.Decrypt(encryptedData, _StrPublicKey));  
+                string merchantId = dbSettings.merchant_ID; 
+                string terminalId = dbSettings.terminal_ID;
                 string terminalSN  = DBUtils.ReadRegistry("AppSettings", "terminalSN");
 
                 if (string.IsNullOrEmpty(terminalId) || string.IsNullOrEmpty(merchantId)) {
@@ -1412,15 +1409,15 @@ namespace Talnotia.Bridge.Service
 
         public static JObject PinPadUpdate(bool getAccessToken = true, string reader_id = "", string port_num = "")
         {
-            int _strMSPCode = 1;
+            int stx = 1;
             JObject serverResultPinPad = new JObject();
             string portNum = DBUtils.ReadRegistry("AppSettings", "PortNumber");
             if (!string.IsNullOrEmpty(port_num)){
                 portNum = port_num;
             }
             byte[] _msgbodyPing = DBUtils.PreparePingAppData();
-            byte[] completion_info_fieldPing = DBUtils.prepareMsgData(_msgbodyPing, 112);
-            byte[] _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, completion_info_fieldPing, _strMSPCode);
+            byte[] _msgdataPing = DBUtils.prepareMsgData(_msgbodyPing, 0x70);
+            byte[] _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, _msgdataPing, stx);
                 
             try {
                 serverResultPinPad = DBUtils.SendCmdToTerminal(_txndataPing, portNum);
@@ -1450,7 +1447,6 @@ namespace Talnotia.Bridge.Service
                 catch (Exception ex)
                 {
                     DBUtils.WriteLog(ex.ToString(), EventLogEntryType.Error, errorCode: 5);
-                    var test = new DBTransactionException("E005");
                     serverResultPinPad = new JObject(
                     new JProperty("status", false),
                     new JProperty("response", new DBTransactionException("E005", ex).ToJson())
@@ -1481,7 +1477,7 @@ namespace Talnotia.Bridge.Service
             // UnzipFile
             if (downloadStatus){
                 Array.Clear(_msgbodyPing, 0, _msgbodyPing.Length);
-                Array.Clear(completion_info_fieldPing, 0, completion_info_fieldPing.Length);
+                Array.Clear(_msgdataPing, 0, _msgdataPing.Length);
                 Array.Clear(_txndataPing, 0, _txndataPing.Length); 
 
                 string exePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -1501,12 +1497,11 @@ namespace Talnotia.Bridge.Service
 
 
                 _msgbodyPing = DBUtils.PrepareUpdateModeAppData(Environment.GetEnvironmentVariable("app_version"));
-                completion_info_fieldPing = DBUtils.prepareMsgData(_msgbodyPing, 113);
-                _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, completion_info_fieldPing, _strMSPCode);
+                _msgdataPing = DBUtils.prepareMsgData(_msgbodyPing, 0x71);
+                _txndataPing = DBUtils.prepareTxnData(_msgbodyPing, _msgdataPing, stx);
                 
 
                 try {
-                    serverResultPinPad = new JObject();
                     serverResultPinPad = DBUtils.SendCmdToTerminal(_txndataPing, portNum);
                 } catch (Exception ex){
                     DBUtils.WriteLog("Update iin Send SendCmdToTerminal : " + ex.ToString(), EventLogEntryType.Error, errorCode: 19);
@@ -1573,7 +1568,7 @@ namespace Talnotia.Bridge.Service
                     webRequest.Headers.Add("program_name", prog_name);
                     webRequest.Headers.Add("appname", terminalAppName);
                     terminalVersion = int.Parse(terminalVersion, System.Globalization.NumberStyles.Number, new System.Globalization.CultureInfo("en-US"))
-                                       .ToString(); ;
+                                       .ToString();
                     webRequest.Headers.Add("version", terminalVersion);
 
                     var terminalSn = DBUtils.ReadRegistry("AppSettings", "terminalSN");
