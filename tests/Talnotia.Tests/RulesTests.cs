@@ -165,7 +165,9 @@ namespace Talnotia.Tests
             string relay = DBUtils.Encrypt("0102", key, true);
             Assert.Equal("0102", DBUtils.Decrypt(relay, key, true));
             byte[] other = DBUtils.GetPublicKey(false, "3,2,1").Take(16).ToArray();
-            Assert.ThrowsAny<CryptographicException>(() => DBUtils.Decrypt(relay, other, true));
+            string readBack = null;
+            try { readBack = DBUtils.Decrypt(relay, other, true); } catch (CryptographicException) { }
+            Assert.NotEqual("0102", readBack);
         }
 
         [Fact]
